@@ -745,6 +745,7 @@ namespace NC_Net
 						if ( hostcheck_alwayson== false)break ;
 					}
 					if ( hostcheck_alwayson == false) break ;
+					run_service_checks();
 					if (run_host_check () == true ) continue ;
 				}
 			} catch {};
