@@ -87,6 +87,9 @@ namespace Tests
 					"PROCESS_SERVICE_CHECK_RESULT;services1;Long;3;" };
 				Assert.True(Service.WaitFor(() => Array.TrueForAll(expected, nsca.Received.Contains), 40), nsca.Received);
 				Assert.True(watch.Elapsed.TotalSeconds < 45);
+				Process left = Process.Start("pgrep", "-f " + nc.Dir + "/commands/test-timeout.exe");
+				left.WaitForExit();
+				Assert.Equal(1, left.ExitCode);
 			}
 		}
 	}
