@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Tests
@@ -43,10 +44,7 @@ namespace Tests
 		{
 			string[] common = { "hostcheck_alwayson=true", "hostcheck_interval=1", "hostcheck_interval_div=30",
 				"hostcheck_port=" + nsca.Port, "hostcheck_portX=" + nsca.Port };
-			string[] all = new string[common.Length + settings.Length];
-			common.CopyTo(all, 0);
-			settings.CopyTo(all, common.Length);
-			return new Service(all);
+			return new Service(common.Concat(settings).ToArray());
 		}
 
 		[Fact]

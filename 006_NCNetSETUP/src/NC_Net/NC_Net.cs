@@ -273,7 +273,7 @@ namespace NC_Net
 				}
 				catch (Exception e)
 				{
-					output = "ERROR: " + split[split.Length - 1].Trim() + ": " + e.Message.Trim();
+					output = "ERROR: " + line + ": " + e.Message.Trim();
 					code = 3;
 				}
 				service_data.add_check(new Check_output(hostcheck_hostid, split[0].Trim(), output, code));
