@@ -206,6 +206,10 @@ namespace NC_Net
 			string og_file = string_file ;
 			try
 			{
+				if (string_file.IndexOf("..") >=0)
+				{
+					return "ERROR file names cannot contain ..";
+				}
 				string_file = commandpath + string_file.Trim();
 				if (File.Exists(string_file) )
 				{
@@ -613,6 +617,10 @@ namespace NC_Net
 		{
 		try
 		{
+			if (source.IndexOf("..") >=0)
+			{
+				return "ERROR file names cannot contain ..";
+			}
 			if (!File.Exists(commandpath + source))
 			{
 				return "ERROR " + source + " does not exist";
