@@ -18,6 +18,7 @@ namespace Tests
 		public void ServiceCheckDataKeepsOneResultPerService()
 		{
 			NC_Net.service_check_data data = new NC_Net.service_check_data();
+			Assert.Equal("", data.enum_checks());
 			data.add_check(new Check_output("h", "disk", "DISK OK", 0));
 			data.add_check(new Check_output("h", "load", "LOAD OK", 0));
 			data.add_check(new Check_output("h", "disk", "DISK CRITICAL", 2));

@@ -132,7 +132,7 @@ namespace NC_Net {
         /// enumerates added checks
         /// </summary>
         public string enum_checks() {
-            string s = null;
+            string s = "";
             foreach (Check_output ck in stored_checks) {
                 s += ck.svc_description.ToString() + ", ";
             }
