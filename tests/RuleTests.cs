@@ -1,3 +1,6 @@
+using System.Collections;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace Tests
@@ -27,6 +30,18 @@ namespace Tests
 			Assert.Equal("load, disk", data.enum_checks());
 			data.clear_single_check_output("load");
 			Assert.Equal("disk", data.enum_checks());
+		}
+
+		[Fact]
+		public void NscaSendFailsWhenTheServerSendsNoInitPacket()
+		{
+			TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+			silent.Start();
+			bool good;
+			new Nsca_send("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port, Nsca_send.ENCRYPT_XOR, 1,
+				new ArrayList { new Check_output("h", "Host OK", 0) }, out good);
+			silent.Stop();
+			Assert.False(good);
 		}
 	}
 }

@@ -68,6 +68,9 @@ public class Nsca_send {
             mysocket.SendTimeout = timeout * 1000;
             mysocket.ReceiveTimeout = timeout * 1000;
             read_init_packet(sock);
+            if (received_iv == null) {
+                throw new Exception("no init packet from the NSCA server");
+            }
             encrypt_init();
 
 
@@ -148,7 +151,9 @@ public class Nsca_send {
     void read_init_packet(NetworkStream sock) {
         try {
             byte[] buff = new byte[MAX_INPUT_BUFFER];
-            sock.Read(buff, 0, TRANSMITTED_IV_SIZE + sizeof(uint));
+            if (sock.Read(buff, 0, TRANSMITTED_IV_SIZE + sizeof(uint)) < TRANSMITTED_IV_SIZE + sizeof(uint)) {
+                return;
+            }
 
 
             init_packet_struct ips = convert_to_init_packet(buff);
