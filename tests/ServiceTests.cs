@@ -48,6 +48,7 @@ namespace Tests
 			Assert.Equal("ERROR file names cannot contain ..", nc.Send("None&DELCOMMANDFILE&../startup.cfg"));
 			Assert.Equal("ERROR file names cannot contain ..", nc.Send("None&PRINTCOMMANDFILE&../startup.cfg"));
 			Assert.Equal("ERROR file names cannot contain ..", nc.Send("None&RUNCOMMAND&../commands/missing.cmd"));
+			Assert.Equal("ERROR: wrong password", nc.Send("other&COMMAND_ENUM"));
 			Assert.Equal("ERROR missing.cmd does not exist", nc.Send("None&PRINTCOMMANDFILE&missing.cmd"));
 			Assert.Equal("ERROR missing.cmd does not exist", nc.Send("None&DELCOMMANDFILE&missing.cmd"));
 			Assert.Equal("ERROR missing.cmd does not exist", nc.Send("None&COPYCOMMANDFILE&missing.cmd&n.cmd"));

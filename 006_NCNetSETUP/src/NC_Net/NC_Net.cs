@@ -26,6 +26,7 @@ namespace NC_Net
 		public RegexOptions rxo = RegexOptions.None;
 		public string regex_options = "";
 		public int port = 1248;
+		public string password = "None";
 		public int script_timeout = 30;
 
 		public bool hostcheck_alwayson = false;
@@ -154,7 +155,8 @@ namespace NC_Net
 				NetworkStream ns = client.GetStream();
 				byte[] buff = new byte[8192];
 				int n = ns.Read(buff, 0, buff.Length);
-				byte[] reply = Encoding.ASCII.GetBytes(myconnect(parse_command2(Encoding.ASCII.GetString(buff, 0, n))));
+				string[] request = parse_command2(Encoding.ASCII.GetString(buff, 0, n));
+				byte[] reply = Encoding.ASCII.GetBytes(request[0] == password ? myconnect(request) : "ERROR: wrong password");
 				ns.Write(reply, 0, reply.Length);
 			}
 			catch (Exception e)
