@@ -1,5 +1,4 @@
 using System;
-using System.Net.Sockets;
 
 
 public class Check_output {
@@ -29,8 +28,7 @@ public class Check_output {
 
 
     public Check_output copy() {
-        Check_output temp = new Check_output(host_name, svc_description, plugin_output, return_code);
-        return temp;
+        return new Check_output(host_name, svc_description, plugin_output, return_code);
     }
 
 }

@@ -47,12 +47,12 @@ namespace NC_Net
 				try
 				{
 					n_pairs = split.Length/2 -1 ;
-					wmispace = split[0].ToString();
-					wmiclass = split[1].ToString ();
+					wmispace = split[0];
+					wmiclass = split[1];
 					for (int i=2 ;i<= n_pairs *2; i+=2)
 					{
-						attributelist.Add(split[i].ToString ());
-						valuelist.Add(split[i+1].ToString());
+						attributelist.Add(split[i]);
+						valuelist.Add(split[i+1]);
 					}
 				}
 				catch( Exception Ex)
@@ -121,7 +121,7 @@ namespace NC_Net
 				{
 					try
 					{
-						printlog("Exception -Error during WMICAT_NEW. :\n" + e.Message.Trim()+"\n" + input_args + "\n" + output.ToString() ,
+						printlog("Exception -Error during WMICAT_NEW. :\n" + e.Message.Trim()+"\n" + input_args + "\n" + output ,
 							EventLogEntryType.Error, 29001);
 					} catch {}
 					output += "ERROR:" + e.Message.Trim()  ;
@@ -147,8 +147,8 @@ namespace NC_Net
 			if (split == null) {return "ERROR: no input arguments";}
 			if (split.Length % 2 != 0 ) { return "ERROR: expecting a paired list of Attributes";}
 			
-			wmispace = split[0].ToString();
-			wmiclass = split[1].ToString ();
+			wmispace = split[0];
+			wmiclass = split[1];
 			try
 			{
 				string scopename = "cimv2";
@@ -193,7 +193,7 @@ namespace NC_Net
 				printlog	("Exception -Error during WMICAT_NEW. :\n"
 					+ e.Message.Trim()+"\n"
 					+ input_args + "\n"
-					+ output.ToString() ,
+					+ output ,
 					EventLogEntryType.Error, 29003);
 				output += "ERROR:" + e.Message.Trim();
 			}
@@ -257,7 +257,7 @@ namespace NC_Net
 			string output="";
 			try
 			{
-				output = ((Int32)(ev.InstanceId & 0xffff)).ToString();
+				output = (ev.InstanceId & 0xffff).ToString();
 			}
 			catch
 			{
@@ -453,7 +453,7 @@ namespace NC_Net
 			{
 					printlog	("Exception -Error during Event_Log_new. :\n"
 					+ e.Message + "\n"
-					+ ret.ToString()  + wdata,
+					+ ret  + wdata,
 					EventLogEntryType.Error, 34001);
 			}
 			return ret;
@@ -540,7 +540,7 @@ namespace NC_Net
 
 			foreach( FileInfo fi in scripts)
 			{
-				retstr += fi.Name.ToString() + ", " ;
+				retstr += fi.Name + ", " ;
 			}
 			retstr = retstr.Remove ( retstr.LastIndexOf(','));
 			if ( retstr.Length == 0 ) { return "ERROR: No Scripts Exist"; }
@@ -638,15 +638,13 @@ namespace NC_Net
 		private void printlog(string str, EventLogEntryType typ, int id, int cat, byte[] b)
 		{
 			Eventprint print = new Eventprint(evntlog_input_trim,myLog,str,typ,id,b);
-			Thread tempthread = new Thread(new ThreadStart(print.ThreadProc));
-			tempthread.Start() ;
+			new Thread(new ThreadStart(print.ThreadProc)).Start() ;
 		}
 
 		public static void printlog(string str, EventLogEntryType typ, int id)
 		{
 			Eventprint print = new Eventprint(evntlog_input_trim,myLog,str,typ,id);
-			Thread tempthread = new Thread(new ThreadStart(print.ThreadProc));
-			tempthread.Start() ;
+			new Thread(new ThreadStart(print.ThreadProc)).Start() ;
 		}
 
 		private void printlog(string str, EventLogEntryType typ, int id, int cat)
@@ -664,8 +662,7 @@ namespace NC_Net
 			input_args[2]="Cimv2";
 			input_args[3]="Name";
 			input_args[4]="Win32_ComputerSystem";
-			string ret = ck_wmi3(input_args);
-			return ret;
+			return ck_wmi3(input_args);
 		}
 
 		private bool run_host_check()
@@ -689,7 +686,7 @@ namespace NC_Net
 						throw( new System.Exception("send_nsca.cfg not found For Host check"));
 					}
 					System.Diagnostics.Process h2cmdp = new Process();
-					h2cmdp.StartInfo.FileName = hostcheck_appX + "send_nsca.exe"; ;
+					h2cmdp.StartInfo.FileName = hostcheck_appX + "send_nsca.exe";
 					h2cmdp.StartInfo.WorkingDirectory = hostcheck_appX;
 					h2cmdp.StartInfo.Arguments = " -H \"" + (hostcheck_ipX ?? "").Replace("\"", "") + "\"" +
 						" -to " + hostcheck_timeoutX +
@@ -709,7 +706,7 @@ namespace NC_Net
 					if (h2cmdp.ExitCode != 0)
 					{
 						istRv= false ;
-						printlog("External Hostcheck failed: \n Error MSG:" + h2ret.ToString(),EventLogEntryType.Warning, 18002);
+						printlog("External Hostcheck failed: \n Error MSG:" + h2ret,EventLogEntryType.Warning, 18002);
 					}
 					h2cmdp.Close();
 				} catch(Exception h2ex)

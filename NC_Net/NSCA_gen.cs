@@ -93,15 +93,14 @@ public class Nsca_send {
                 get_byte(c.plugin_output, mypacket.plugin_output);
                 mypacket.crc32_value = 0;
 
-                System.Random r = new Random();
-                r.NextBytes(temp);
+                new Random().NextBytes(temp);
                 convert_to_out(temp, mypacket);
                 mypacket.crc32_value = calc_crc32(temp, temp.Length);
                 convert_to_out(temp, mypacket);
 
 
                 encrypt_buff(temp);
-                sock.Write(temp, 0, 720);
+                sock.Write(temp, 0, temp.Length);
 
             } // end of for loop
 
@@ -140,7 +139,7 @@ public class Nsca_send {
             int current_index;
             crc = 0xFFFFFFFF;
             for (current_index = 0; current_index < buff_size; current_index++) {
-                this_char = (int)buffer[current_index];
+                this_char = buffer[current_index];
                 crc = ((crc >> 8) & 0x00FFFFFF) ^ crc32_table[(crc ^ this_char) & 0xFF];
             }
             return crc ^ 0xFFFFFFFF;
@@ -261,7 +260,7 @@ public class Nsca_send {
             // Fill in the hostname
             curb = 14;
             for (count = 0; data.host_name[count] != 0; count++) {
-                t[curb] = Convert.ToByte(data.host_name[count]);
+                t[curb] = data.host_name[count];
                 curb++;
             }
             t[curb] = 0;
@@ -269,7 +268,7 @@ public class Nsca_send {
             // Fill in the service Description
             curb = 78;
             for (count = 0; data.svc_description[count] != 0; count++) {
-                t[curb] = Convert.ToByte(data.svc_description[count]);
+                t[curb] = data.svc_description[count];
                 curb++;
             }
             t[curb] = 0;
@@ -277,7 +276,7 @@ public class Nsca_send {
             // Fill in the plugin output
             curb = 206;
             for (count = 0; data.plugin_output[count] != 0; count++) {
-                t[curb] = Convert.ToByte(data.plugin_output[count]);
+                t[curb] = data.plugin_output[count];
                 curb++;
             }
             t[curb] = 0;
@@ -299,7 +298,7 @@ public class Nsca_send {
                     if (ivb >= TRANSMITTED_IV_SIZE) {
                         ivb = 0;
                     }
-                    buffer[b] = (byte)(buffer[b] ^ Convert.ToByte(received_iv[ivb]));
+                    buffer[b] = (byte)(buffer[b] ^ received_iv[ivb]);
                     ivb++;
                 } //for loop end
                 return;

@@ -134,7 +134,7 @@ namespace NC_Net {
         public string enum_checks() {
             string s = "";
             foreach (Check_output ck in stored_checks) {
-                s += ck.svc_description.ToString() + ", ";
+                s += ck.svc_description + ", ";
             }
             s = s.Trim();
             s = s.Trim(new char[] { ',' });
