@@ -668,7 +668,7 @@ namespace NC_Net
 		private bool run_host_check()
 		{
 			bool passivecheck = true ;
-			bool istRv = true ;
+			bool externalcheck = true ;
 
 			if (hostcheckX)
 			{
@@ -677,12 +677,12 @@ namespace NC_Net
 					Check_output co = new Check_output(hostcheck_hostidX , "Host OK", 0);
 					if (!File.Exists( hostcheck_appX + "send_nsca.exe" ) )
 					{
-						istRv= false ;
+						externalcheck= false ;
 						throw( new System.Exception("send_nsca.exe not found for Host check")) ;
 					}
 					if (!File.Exists( hostcheck_appX + "send_nsca.cfg" ))
 					{
-						istRv= false ;
+						externalcheck= false ;
 						throw( new System.Exception("send_nsca.cfg not found For Host check"));
 					}
 					System.Diagnostics.Process h2cmdp = new Process();
@@ -705,7 +705,7 @@ namespace NC_Net
 					h2cmdp.WaitForExit() ;
 					if (h2cmdp.ExitCode != 0)
 					{
-						istRv= false ;
+						externalcheck= false ;
 						printlog("External Hostcheck failed: \n Error MSG:" + h2ret,EventLogEntryType.Warning, 18002);
 					}
 					h2cmdp.Close();
@@ -726,15 +726,15 @@ namespace NC_Net
 					{
 						printlog("Embeded Hostcheck failed: \n",EventLogEntryType.Warning, 18002);
 					}
-				} catch (Exception ncpa_h2)
+				} catch (Exception nsca_h2)
 				{
-					printlog("embeded Hostcheck  failed: \n Error MSG:" + ncpa_h2.Message.Trim(), 
+					printlog("embeded Hostcheck  failed: \n Error MSG:" + nsca_h2.Message.Trim(), 
 						EventLogEntryType.Warning, 18002);
 					testrun = true ;
 				}
 			}
 			if (passivecheck == true && hostcheck == true) return true;
-			if (istRv == true && hostcheckX ==true) return true;
+			if (externalcheck == true && hostcheckX ==true) return true;
 			return false;
 		}
 

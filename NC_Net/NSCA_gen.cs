@@ -25,7 +25,7 @@ public class Nsca_send {
         public byte[] plugin_output;
     }
     static uint[] crc32_table = new uint[256];
-    #region structures
+    #region constants
     const int STATE_UNKNOWN = 3;
     const int STATE_CRITICAL = 2;
     const int STATE_WARNING = 1;
